@@ -24,7 +24,7 @@ public static class DisplayCallGate
     /// AsyncLocal so nested calls on the same async flow find the lease already held instead of
     /// deadlocking on the semaphore.
     /// </summary>
-    private static readonly AsyncLocal<Lease> Current = new();
+    private static readonly AsyncLocal<Lease?> Current = new();
 
     public static readonly TimeSpan DefaultAcquireTimeout = TimeSpan.FromSeconds(30);
     public const string BusyMessage = "A previous display operation is still running inside the NVIDIA driver. " +

@@ -423,7 +423,7 @@ public class NvidiaFallbackHandler
     // Keeps the default only when RunNvApiWithTimeout throws, and in that case the value is never
     // returned.
     T result = default!;
-    RunNvApiWithTimeout(() => result = func(), operationName, timeout);
+    RunNvApiWithTimeout(() => { result = func(); }, operationName, timeout);
     return result;
   }
 

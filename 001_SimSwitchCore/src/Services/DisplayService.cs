@@ -1,3 +1,4 @@
+using Serilog;
 using SimSwitch.Core.Models;
 using SimSwitch.Core.Services.Interfaces;
 using SimSwitch.Display;
@@ -327,7 +328,7 @@ public class DisplayService : IDisplayService
             var fallbackGridTopologies = DeserializeSavedGrids(snapshot.SerializedGridTopologies);
             // No abandoned task is known here because the apply threw instead of returning a
             // result.
-            var fallback = _fallbackHandler.TryFallback(snapshot.IsMosaicEnabled, abandonedTask: null, fallbackGridTopologies);
+            var fallback = _fallbackHandler.TryFallback(snapshot.IsMosaicEnabled, primaryTimedOutTask: null, fallbackGridTopologies);
 
             if (!fallback.Success)
             {
@@ -435,11 +436,11 @@ public class DisplayService : IDisplayService
                     SerializedPathData = snapshot.SerializedPathInfos,
                     PrimaryDevicePath = snapshot.PrimaryDisplayDevicePath
                 };
-                // After Mosaic change, displays may still be propagating — skip the settle delay inside ApplyState
-                // when Mosaic already waited. The RefreshDisplaySignal cycle already gives displays time to wake.
+                // Monitors may be force-enabled or disabled only for an Extended target; for Surround the
+                // NVIDIA grid owns which monitors are on.
                 // Surround path: SetDisplayConfig can fail with ERROR_GENERAL_APP_EXIT_FAILURE after Mosaic changes.
                 // Treat it as non-fatal — NVIDIA already set correct resolutions/positions via dvcCfg.
-                var windowsResult = _windowsManager.ApplyState(windowsState, skipStabilizationDelay: !snapshot.IsMosaicEnabled);
+                var windowsResult = _windowsManager.ApplyState(windowsState, allowTopologyReset: !snapshot.IsMosaicEnabled);
                 if (!windowsResult.Success)
                 {
                     if (snapshot.IsMosaicEnabled)

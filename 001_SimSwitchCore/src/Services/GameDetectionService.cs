@@ -1,3 +1,4 @@
+using Serilog;
 using SimSwitch.Core.Models;
 using SimSwitch.Core.Services.Interfaces;
 

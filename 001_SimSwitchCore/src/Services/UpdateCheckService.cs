@@ -46,7 +46,7 @@ public class UpdateCheckService : IDisposable
 
         try
         {
-            using var response = await _httpClient.GetAsync("https://app.example/version.json");
+            using var response = await _httpClient.GetAsync(AppLinks.UpdateManifestUrl);
             if (!response.IsSuccessStatusCode)
             {
                 Log.Debug("Update check returned {StatusCode}", response.StatusCode);
@@ -91,7 +91,7 @@ public class UpdateCheckService : IDisposable
             LatestVersionString = cleanedVersion;
             DownloadUrl = IsTrustedDownloadUrl(candidateUrl)
                 ? candidateUrl
-                : "https://app.example";
+                : AppLinks.ReleasesUrl;
 
             UpdateAvailable = latestComparable > currentComparable;
 
@@ -263,8 +263,7 @@ public class UpdateCheckService : IDisposable
             var signature = Convert.FromBase64String(signatureBase64);
             if (signature.Length != 64) return false;
             using var key = ECDsa.Create();
-            key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(
-                "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEKvImgT8whYQhIKT8jkEwhLzyuT8PArsWgLLqHiDv/O+waLQlBB78owQ6+h7E9/i6noYQ5VX5Ephyvfmv9CfF3w=="), out _);
+            key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(AppLinks.UpdateSigningPublicKey), out _);
             return key.VerifyData(
                 Encoding.UTF8.GetBytes(message),
                 signature,
