@@ -277,7 +277,7 @@ public partial class MainWindow : Window
     {
         if (sender is RadioButton rb && rb.Tag is string tag)
         {
-            // The RadioButton Tag values 0, 1 and 2 in the XAML are the navigation indices. A Tag
+            // The RadioButton Tag values 0 to 3 in the XAML are the navigation indices. A Tag
             // that is not an integer is ignored.
             if (DataContext is MainViewModel mainVm && int.TryParse(tag, out var index))
             {

@@ -249,7 +249,7 @@ public partial class DashboardViewModel : ObservableObject
         if (profile == null) return;
         if (!SimSwitch.App.Views.ConfirmDialog.Show("Delete Profile",
             $"Are you sure you want to delete \"{profile.Name}\"?\nThis cannot be undone.",
-            ok: "Delete", destructive: true))
+            confirmText: "Delete", isDestructive: true))
             return;
 
         _profileService.DeleteProfile(profile.Id);
@@ -542,7 +542,7 @@ public partial class DashboardViewModel : ObservableObject
                     $"\"{profile.Name}\" will launch these programs (as administrator) when you switch to it:\n\n" +
                     string.Join("\n", details) +
                     "\n\nOnly import profiles from sources you trust.",
-                    ok: "Import"))
+                    confirmText: "Import"))
                 {
                     Log.Information("Import of '{Name}' cancelled by user at launch review", profile.Name);
                     return;

@@ -398,7 +398,21 @@ public partial class WidgetWindow : Window
         return null;
     }
 
+    /// <summary>Depth-first search that returns the first descendant of type <typeparamref name="T"/>.</summary>
+    private static T? FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
+    {
+        for (var i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+        {
+            var child = VisualTreeHelper.GetChild(parent, i);
+            if (child is T element)
+                return element;
 
+            var result = FindVisualChild<T>(child);
+            if (result != null)
+                return result;
+        }
+        return null;
+    }
 }
 
 /// <summary>
