@@ -595,12 +595,12 @@ public partial class MainWindow : Window
 
     private void Discord_Click(object sender, RoutedEventArgs e)
     {
-        UrlLauncher.Open("https://community.example/invite");
+        UrlLauncher.Open(SimSwitch.Core.AppLinks.DiscordUrl);
     }
 
     private void Support_Click(object sender, RoutedEventArgs e)
     {
-        UrlLauncher.Open("https://donate.example/support");
+        UrlLauncher.Open(SimSwitch.Core.AppLinks.DonateUrl);
     }
 
     /// <summary>

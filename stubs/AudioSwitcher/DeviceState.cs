@@ -14,6 +14,4 @@ public enum DeviceState
     NotPresent = 0x4,
     /// <summary>Jack has nothing plugged in.</summary>
     Unplugged = 0x8,
-    /// <summary>Any state.</summary>
-    All = Active | Disabled | NotPresent | Unplugged,
 }

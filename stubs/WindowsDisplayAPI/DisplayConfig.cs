@@ -104,66 +104,30 @@ public sealed class PathDisplayTarget
     public string FriendlyName { get; }
 }
 
-/// <summary>Pixel format of a source.</summary>
+/// <summary>Pixel format of a source; the simulated displays all use 32 bits per pixel.</summary>
 public enum DisplayConfigPixelFormat
 {
-    /// <summary>Not set.</summary>
-    NotSpecified = 0,
-    /// <summary>8 bits per pixel.</summary>
-    PixelFormat8Bpp = 1,
-    /// <summary>16 bits per pixel.</summary>
-    PixelFormat16Bpp = 2,
-    /// <summary>24 bits per pixel.</summary>
-    PixelFormat24Bpp = 3,
     /// <summary>32 bits per pixel.</summary>
     PixelFormat32Bpp = 4,
-    /// <summary>A format GDI cannot use.</summary>
-    NonGdi = 5,
 }
 
-/// <summary>Clockwise rotation of a target.</summary>
+/// <summary>Clockwise rotation of a target; the simulated displays are not rotated.</summary>
 public enum DisplayConfigRotation
 {
-    /// <summary>Not set.</summary>
-    NotSpecified = 0,
     /// <summary>No rotation.</summary>
     Identity = 1,
-    /// <summary>90 degrees.</summary>
-    Rotate90 = 2,
-    /// <summary>180 degrees.</summary>
-    Rotate180 = 3,
-    /// <summary>270 degrees.</summary>
-    Rotate270 = 4,
 }
 
-/// <summary>How a source image is fitted to a target.</summary>
+/// <summary>How a source image is fitted to a target; the simulated displays are unscaled.</summary>
 public enum DisplayConfigScaling
 {
-    /// <summary>Not set.</summary>
-    NotSpecified = 0,
     /// <summary>Shown unscaled.</summary>
     Identity = 1,
-    /// <summary>Centred without scaling.</summary>
-    Centered = 2,
-    /// <summary>Stretched to fill.</summary>
-    Stretched = 3,
-    /// <summary>Scaled up keeping the aspect ratio.</summary>
-    AspectRatioCenteredMax = 4,
-    /// <summary>A custom scaling.</summary>
-    Custom = 5,
-    /// <summary>The target's preferred scaling.</summary>
-    Preferred = 128,
 }
 
-/// <summary>Scan-line ordering of a target.</summary>
+/// <summary>Scan-line ordering of a target; the simulated displays are progressive.</summary>
 public enum DisplayConfigScanLineOrdering
 {
-    /// <summary>Not set.</summary>
-    NotSpecified = 0,
     /// <summary>Progressive scan.</summary>
     Progressive = 1,
-    /// <summary>Interlaced, upper field first.</summary>
-    InterlacedWithUpperFieldFirst = 2,
-    /// <summary>Interlaced, lower field first.</summary>
-    InterlacedWithLowerFieldFirst = 3,
 }

@@ -16,8 +16,15 @@ public class ConfigManager
 
     public AppSettings Settings { get; }
 
-    public ConfigManager() : this(AppPaths.DataDirectory)
+    public ConfigManager() : this(PrepareDataDirectory())
     {
+    }
+
+    /// <summary>Migrates old data into the data directory first, so the migrated settings are the ones loaded.</summary>
+    private static string PrepareDataDirectory()
+    {
+        AppPaths.EnsureDataDirectory();
+        return AppPaths.DataDirectory;
     }
 
     internal ConfigManager(string dataDirectory)

@@ -54,7 +54,7 @@ public class ProcessService : IProcessService
             {
                 try
                 {
-                    process.Kill(entireProcessTree: true);
+                    process.Kill();
                     if (!process.WaitForExit(KillWaitTimeout))
                     {
                         _logger.Warning("{Name} (pid {Pid}) did not exit after being killed", config.ProcessName, process.Id);

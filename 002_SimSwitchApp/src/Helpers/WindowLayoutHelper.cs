@@ -30,6 +30,8 @@ public static class WindowLayoutHelper
     private static readonly object SnapshotLock = new();
     /// <summary>Last window layout per profile id, loaded from <see cref="SnapshotPath"/> on first use.</summary>
     private static Dictionary<Guid, WindowSnapshot>? _snapshots;
+    // Set by SnapshotAllWindows, which the switcher calls only when the display layout changes.
+    private static bool _displayChangedSinceRestore;
 
     // ==================== Capture (profile editor) ====================
 
@@ -179,6 +181,7 @@ public static class WindowLayoutHelper
                 var snapshots = LoadSnapshotsLocked();
                 snapshots[sourceProfileId] = new WindowSnapshot(DateTime.UtcNow, windows);
                 SaveSnapshotsLocked(snapshots);
+                _displayChangedSinceRestore = true;
             }
             Logger.Information("Snapshot of {Count} windows taken for profile {ProfileId}", windows.Count, sourceProfileId);
         }
@@ -193,13 +196,22 @@ public static class WindowLayoutHelper
     /// the last time its display layout was active. Apps of the profile itself are skipped (they are
     /// placed by their own settings). Windows are matched by executable, and by title when an
     /// executable has several; only windows that moved and whose saved rectangle is on a current
-    /// monitor are touched. A second pass catches windows Windows was still migrating.
+    /// monitor are touched. A second pass catches windows Windows was still migrating. Nothing is
+    /// restored after a switch that did not change the display layout, since no window was migrated.
     /// </summary>
     public static async Task RestoreStrayWindows(Guid newProfileId, HashSet<string> profileAppExePaths)
     {
         WindowSnapshot? snapshot;
         lock (SnapshotLock)
+        {
+            if (!_displayChangedSinceRestore)
+            {
+                Logger.Debug("Display layout unchanged; no stray windows to restore");
+                return;
+            }
+            _displayChangedSinceRestore = false;
             LoadSnapshotsLocked().TryGetValue(newProfileId, out snapshot);
+        }
         if (snapshot?.Windows is not { Count: > 0 })
         {
             Logger.Debug("No window snapshot for profile {ProfileId}; nothing to restore", newProfileId);

@@ -149,6 +149,9 @@ public class GlobalHotkeyService
         if (msg == WmHotkey && _profileByHotkeyId.TryGetValue(wParam.ToInt32(), out var profileId))
         {
             handled = true;
+            // While the editor records a hotkey, a press of a registered one is not a switch request.
+            if (App.Services.GetRequiredService<DashboardViewModel>().EditorViewModel is { IsRecordingHotkey: true })
+                return IntPtr.Zero;
             _ = SwitchToProfileAsync(profileId);
         }
         return IntPtr.Zero;

@@ -64,7 +64,10 @@ public class SwitchOverlayService
         return handle;
     }
 
-    /// <summary>Shows the result, then closes the overlay after a short delay.</summary>
+    /// <summary>
+    /// Shows the result and starts closing the overlay after a short delay; it returns without
+    /// waiting for the close, so the caller can release the switch at once.
+    /// </summary>
     public async Task FinishAsync(SwitchOverlayHandle handle, bool success, string? errorMessage)
     {
         try
@@ -73,7 +76,7 @@ public class SwitchOverlayService
             // last steps are listed before the result is shown.
             await handle.Window.Dispatcher.InvokeAsync(
                 () => handle.ViewModel.Finish(success, errorMessage), DispatcherPriority.Background);
-            await handle.Window.CloseAfterDelayAsync();
+            _ = handle.Window.CloseAfterDelayAsync();
         }
         catch (Exception ex)
         {

@@ -317,7 +317,7 @@ public partial class SettingsViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void OpenDonate() => UrlLauncher.Open("https://buymeacoffee.com/example-dev");
+    private void OpenDonate() => UrlLauncher.Open(SimSwitch.Core.AppLinks.DonateUrl);
 
     public string AppVersion => Assembly.GetExecutingAssembly().GetName().Version is Version v
         ? $"v{v.Major}.{v.Minor}.{v.Build}"

@@ -110,7 +110,7 @@ public partial class WidgetViewModel : ObservableObject
         catch (Exception ex)
         {
             Serilog.Log.Error(ex, "Profile switch failed from widget");
-            StatusText = "Failed";
+            StatusText = "✗ Failed";
             await _overlayService.FinishAsync(overlay, false, "Unexpected error");
         }
         finally
