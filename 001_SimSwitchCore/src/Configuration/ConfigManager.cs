@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Serilog;
+using SimSwitch.Core.Helpers;
 
 namespace SimSwitch.Core.Configuration;
 
@@ -54,9 +55,7 @@ public class ConfigManager
         lock (_saveLock)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_settingsPath)!);
-            var tempPath = _settingsPath + ".tmp";
-            File.WriteAllText(tempPath, JsonSerializer.Serialize(Settings, JsonOptions));
-            File.Move(tempPath, _settingsPath, overwrite: true);
+            AtomicFile.WriteAllText(_settingsPath, JsonSerializer.Serialize(Settings, JsonOptions));
         }
     }
 }

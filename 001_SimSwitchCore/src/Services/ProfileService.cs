@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Serilog;
+using SimSwitch.Core.Helpers;
 using SimSwitch.Core.Models;
 using SimSwitch.Core.Services.Interfaces;
 
@@ -92,7 +93,7 @@ public class ProfileService : IProfileService
         lock (_lock)
         {
             Directory.CreateDirectory(_profilesDirectory);
-            WriteFile(ProfilePath(profile.Id), JsonSerializer.Serialize(profile, JsonOptions));
+            AtomicFile.WriteAllText(ProfilePath(profile.Id), JsonSerializer.Serialize(profile, JsonOptions));
             _logger.Debug("Saved profile {Name} ({Id})", profile.Name, profile.Id);
         }
     }
@@ -111,7 +112,7 @@ public class ProfileService : IProfileService
         lock (_lock)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_activeProfilePath)!);
-            WriteFile(_activeProfilePath, JsonSerializer.Serialize(new ActiveProfileRecord { ProfileId = id }, JsonOptions));
+            AtomicFile.WriteAllText(_activeProfilePath, JsonSerializer.Serialize(new ActiveProfileRecord { ProfileId = id }, JsonOptions));
         }
     }
 
@@ -128,13 +129,5 @@ public class ProfileService : IProfileService
             _logger.Warning(ex, "Skipping profile file {Path}: it could not be read", path);
             return null;
         }
-    }
-
-    /// <summary>Writes through a temporary file, so a failed write leaves the old file whole.</summary>
-    private static void WriteFile(string path, string contents)
-    {
-        var tempPath = path + ".tmp";
-        File.WriteAllText(tempPath, contents);
-        File.Move(tempPath, path, overwrite: true);
     }
 }

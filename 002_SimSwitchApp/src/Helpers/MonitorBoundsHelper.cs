@@ -30,8 +30,8 @@ public static class MonitorBoundsHelper
             // Work areas come in device pixels; WPF positions are DIPs at the system DPI, since the
             // app does not declare per-monitor awareness.
             var scale = GetSystemDpi() / 96.0;
-            areas = GetMonitorAreas()
-                .Select(m => new Rect(m.Work.Left / scale, m.Work.Top / scale, m.Work.Width / scale, m.Work.Height / scale))
+            areas = GetWorkAreas()
+                .Select(w => new Rect(w.Left / scale, w.Top / scale, w.Width / scale, w.Height / scale))
                 .ToList();
         }
         catch (Exception ex)
@@ -66,9 +66,9 @@ public static class MonitorBoundsHelper
     {
         var needWidth = Math.Min(minVisible, rect.Width);
         var needHeight = Math.Min(minVisible, rect.Height);
-        return rect.Width > 0 && rect.Height > 0 && GetMonitorAreas().Any(m =>
+        return rect.Width > 0 && rect.Height > 0 && GetWorkAreas().Any(work =>
         {
-            var overlap = m.Work.Intersect(rect);
+            var overlap = work.Intersect(rect);
             return overlap.Width >= needWidth && overlap.Height >= needHeight;
         });
     }
@@ -84,14 +84,14 @@ public static class MonitorBoundsHelper
     /// <summary>Handle of the monitor a window is on (nearest when it is off screen).</summary>
     internal static IntPtr GetWindowMonitor(IntPtr hwnd) => MonitorFromWindow(hwnd, MONITOR_DEFAULTTONEAREST);
 
-    private static List<(PixelRect Bounds, PixelRect Work)> GetMonitorAreas()
+    private static List<PixelRect> GetWorkAreas()
     {
-        var result = new List<(PixelRect, PixelRect)>();
+        var result = new List<PixelRect>();
         EnumDisplayMonitors(IntPtr.Zero, IntPtr.Zero, (monitor, _, _, _) =>
         {
             var info = new MONITORINFO { cbSize = Marshal.SizeOf<MONITORINFO>() };
             if (GetMonitorInfoW(monitor, ref info))
-                result.Add((info.rcMonitor, info.rcWork));
+                result.Add(info.rcWork);
             return true;
         }, IntPtr.Zero);
         return result;
@@ -150,7 +150,7 @@ internal struct PixelRect(int left, int top, int right, int bottom)
     }
 
     /// <summary>True when every edge is within <paramref name="tolerance"/> pixels of the other's.</summary>
-    public readonly bool IsNear(PixelRect other, int tolerance = 2) =>
+    public readonly bool IsNear(PixelRect other, int tolerance) =>
         Math.Abs(Left - other.Left) <= tolerance && Math.Abs(Top - other.Top) <= tolerance &&
         Math.Abs(Right - other.Right) <= tolerance && Math.Abs(Bottom - other.Bottom) <= tolerance;
 

@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using Serilog;
 using SimSwitch.Core;
+using SimSwitch.Core.Helpers;
 using SimSwitch.Core.Models;
 
 namespace SimSwitch.App.Helpers;
@@ -292,10 +293,8 @@ public static class WindowLayoutHelper
         try
         {
             AppPaths.EnsureDataDirectory();
-            // Written to a temp file first, so a crash mid-write never leaves a broken cache.
-            var tempPath = SnapshotPath + ".tmp";
-            File.WriteAllText(tempPath, JsonSerializer.Serialize(snapshots));
-            File.Move(tempPath, SnapshotPath, overwrite: true);
+            // Written through a temp file, so a crash mid-write never leaves a broken cache.
+            AtomicFile.WriteAllText(SnapshotPath, JsonSerializer.Serialize(snapshots));
         }
         catch (Exception ex)
         {
