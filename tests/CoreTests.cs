@@ -15,7 +15,7 @@ public class CoreTests
     {
         Assert.True(ProfileNameValidator.IsValid("Race Night (VR)", out var error));
         Assert.Null(error);
-        foreach (var bad in new[] { "", "   ", "Say \"hi\"", "a/b", "a:b", "tab\there" })
+        foreach (var bad in new[] { "", "   ", "Say \"hi\"", "a/b", "a:b", "tab\there", new string('x', 101) })
         {
             Assert.False(ProfileNameValidator.IsValid(bad, out error));
             Assert.False(string.IsNullOrEmpty(error));

@@ -2,7 +2,8 @@ namespace SimSwitch.Core.Helpers;
 
 /// <summary>
 /// Profile names appear quoted on a command line (<c>--switch "name"</c>) and in file names, so
-/// they may hold no quote, no character a Windows file name cannot hold and no control character.
+/// they may hold no quote, no character a Windows file name cannot hold, no control character and
+/// no more than 100 characters.
 /// </summary>
 public static class ProfileNameValidator
 {
@@ -15,6 +16,11 @@ public static class ProfileNameValidator
         if (string.IsNullOrWhiteSpace(name))
         {
             error = "Profile name cannot be empty.";
+            return false;
+        }
+        if (name.Length > 100)
+        {
+            error = "Profile name cannot be longer than 100 characters.";
             return false;
         }
         if (name.Any(IsInvalidChar))

@@ -226,7 +226,7 @@ public partial class DashboardViewModel : ObservableObject
                 }
             }
         };
-        editorVm.Cancelled = () => { IsEditing = false; EditorViewModel = null; };
+        editorVm.Cancelled = () => { IsEditing = false; EditorViewModel = null; LoadProfiles(); };
         EditorViewModel = editorVm;
         IsEditing = true;
         await editorVm.LoadForEditingAsync(profile);
@@ -240,6 +240,7 @@ public partial class DashboardViewModel : ObservableObject
         profile.ShowOnWidget = !profile.ShowOnWidget;
         _profileService.SaveProfile(profile);
         LoadProfiles();
+        RefreshHotkeysAndWidget();
         (System.Windows.Application.Current.MainWindow as MainWindow)?.EnsureWidgetVisible();
     }
 
