@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Serilog;
+using SimSwitch.Core.Helpers;
 
 namespace SimSwitch.Core.Services;
 
@@ -81,13 +82,11 @@ internal sealed class DisabledUsbDeviceTracker
     {
         try
         {
-            var tempPath = _path + ".tmp";
             // Sorted so identical sets always produce identical file content.
             var json = JsonSerializer.Serialize(_vidPids.OrderBy(v => v).ToList());
-            File.WriteAllText(tempPath, json);
-            // Write to a temp file, then replace, so a crash mid-write never leaves a partial list
-            // at _path; a failure is logged and memory keeps the change.
-            File.Move(tempPath, _path, overwrite: true);
+            // Written through a temp file, so a crash mid-write never leaves a partial list at
+            // _path; a failure is logged and memory keeps the change.
+            AtomicFile.WriteAllText(_path, json);
         }
         catch (Exception ex)
         {
