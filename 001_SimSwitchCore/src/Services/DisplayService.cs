@@ -76,8 +76,6 @@ public class DisplayService : IDisplayService
         // This is independent of NVIDIA - works even if NVIDIA API fails
         try
         {
-            // When this fails, Monitors keeps whatever the new configuration starts with, and the
-            // description is still built from it.
             var windowsState = _windowsManager.CaptureCurrentState();
             config.SerializedPathInfos = windowsState.SerializedPathData;
             config.PrimaryDisplayDevicePath = windowsState.PrimaryDevicePath;
@@ -85,7 +83,11 @@ public class DisplayService : IDisplayService
         }
         catch (Exception ex)
         {
+            // Without positions a restore would skip them and still report success. Fail instead.
             _logger.Warning(ex, "Failed to capture Windows display state");
+            throw new InvalidOperationException(
+                "Could not read the Windows display layout (" + ex.Message + "). " +
+                "The display layout was not captured - please try again.", ex);
         }
 
         var monitorNames = string.Join(", ", config.Monitors.Select(m =>

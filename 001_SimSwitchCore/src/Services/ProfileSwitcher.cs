@@ -879,6 +879,7 @@ public class ProfileSwitcher : IProfileSwitcher, IDisposable
         // during a switch makes the switch's Release throw.
         _reapplyCts?.Cancel();
         _reapplyCts?.Dispose();
+        _windowResizeService.RuleProcessResolved -= OnRuleProcessResolved;
         _switchLock.Dispose();
     }
 }
