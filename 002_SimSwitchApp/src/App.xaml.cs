@@ -343,9 +343,9 @@ public partial class App : Application
                     Log.Information("Startup scheduled task created successfully from app (installer fallback)");
                 else
                 {
-                    // ReadToEnd here can block if schtasks is still running after the 5 second
-                    // wait, because the process has not closed stderr.
-                    var stderr = proc?.StandardError.ReadToEnd() ?? "unknown";
+                    // stderr is read only after schtasks has exited; while it still runs, ReadToEnd
+                    // would block until it closes stderr.
+                    var stderr = exited ? proc!.StandardError.ReadToEnd() : "unknown";
                     Log.Warning("Failed to create startup task from app: exit={Code} exited={Exited} error={Error}",
                         proc?.ExitCode, exited, stderr);
                 }

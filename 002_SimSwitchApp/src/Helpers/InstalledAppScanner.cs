@@ -350,7 +350,11 @@ public static class InstalledAppScanner
 
                     string installLocation = parts[0];
                     string executable = parts[1];
-                    string displayName = parts[2];
+                    // A resource reference such as "ms-resource:AppName" is no readable name, so the
+                    // executable's name stands in for it.
+                    string displayName = parts[2].StartsWith("ms-resource:", StringComparison.OrdinalIgnoreCase)
+                        ? Path.GetFileNameWithoutExtension(executable)
+                        : parts[2];
 
                     if (string.IsNullOrWhiteSpace(installLocation) || string.IsNullOrWhiteSpace(executable)) continue;
 
@@ -361,8 +365,6 @@ public static class InstalledAppScanner
                     if (string.IsNullOrWhiteSpace(Path.GetFileNameWithoutExtension(executable))) continue; 
 
                     var nameLower = displayName.ToLowerInvariant();
-                    // Display names that are resource references (for example "ms-resource:...")
-                    // pass through unchanged here.
                     if (nameLower.Contains("runtime") || nameLower.Contains("framework") || 
                         nameLower.Contains("extension") || nameLower.Contains("web experience"))
                         continue;

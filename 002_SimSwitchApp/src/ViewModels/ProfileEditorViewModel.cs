@@ -448,6 +448,7 @@ public partial class ProfileEditorViewModel
             if (existing != null)
             {
                 app.Arguments = existing.Arguments;
+                app.BrowserUrl = existing.BrowserUrl;
                 app.DelayMs = existing.DelayMs;
                 app.WaitForExit = existing.WaitForExit;
                 app.ContinuousReposition = existing.ContinuousReposition;
@@ -1155,7 +1156,7 @@ public partial class ProfileEditorViewModel
 
         var profile = new Profile
         {
-            Id = _isNew ? Guid.NewGuid() : _profileId,
+            Id = _profileId,
             Name = trimmedName,
             Description = ProfileDescription,
             DisplayConfig = CapturedDisplay,
@@ -1365,7 +1366,7 @@ public partial class ProfileEditorViewModel
         IsLoading = true;
         _fallbackProfile = source;
         // A fresh id keeps the duplicate-name and hotkey checks from excluding the source profile,
-        // and Save gives the copy a new Guid again because _isNew is set.
+        // and Save stores the copy under it.
         _profileId = Guid.NewGuid();
         _isNew = true; // a new placeholder id makes the save a new profile
         IsActiveProfile = true;

@@ -64,7 +64,7 @@ public partial class SwitchOverlayViewModel : ObservableObject
                 var failedStep = CompletedSteps.FirstOrDefault(s => !s.Success);
                 reason = failedStep?.Message;
             }
-            FailureReason = reason ?? "An unknown error occurred";
+            FailureReason = string.IsNullOrEmpty(reason) ? "An unknown error occurred" : reason;
         }
         else
         {
