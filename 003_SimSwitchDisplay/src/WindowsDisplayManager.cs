@@ -478,7 +478,10 @@ public class WindowsDisplayManager
         uint pathCount = 0;
         uint modeCount = 0;
         var matchedPathIndices = new List<int>(); // track which paths matched
-        var matchedDtos = new HashSet<PathInfoSerializable>();
+        var matchedDtos = new List<PathInfoSerializable>();
+        // A clone path puts all its targets at one position, so an entry stays free until each of
+        // its targets has a display.
+        bool IsFree(PathInfoSerializable dto) => matchedDtos.Count(d => d == dto) < dto.Targets.Length;
 
         for (int attempt = 1; attempt <= maxAttempts; attempt++)
         {
@@ -597,8 +600,8 @@ public class WindowsDisplayManager
             matchedDtos.Clear();
             matchedPathIndices.Clear();
 
-            // Each saved entry is used at most once (matchedDtos), so two active displays can't
-            // both take the same saved position.
+            // Each saved entry is used at most once per saved target (matchedDtos), so two active
+            // displays can't both take the same saved position unless it is a clone path.
             for (uint i = 0; i < pathCount; i++)
             {
                 // Get current target info for matching
@@ -623,14 +626,14 @@ public class WindowsDisplayManager
                 string matchedTier = "";
 
                 if (!string.IsNullOrEmpty(targetPath) && fullPathLookup.TryGetValue(targetPath, out var pathMatchedDto)
-                    && !matchedDtos.Contains(pathMatchedDto))
+                    && IsFree(pathMatchedDto))
                 {
                     matchedProfileDto = pathMatchedDto;
                     matchedTier = "full-path";
                 }
 
                 if (matchedProfileDto == null && !string.IsNullOrEmpty(targetPrefix) && prefixLookup.TryGetValue(targetPrefix, out var prefixMatchedDto)
-                    && !matchedDtos.Contains(prefixMatchedDto))
+                    && IsFree(prefixMatchedDto))
                 {
                     matchedProfileDto = prefixMatchedDto;
                     matchedTier = "prefix";
@@ -643,7 +646,7 @@ public class WindowsDisplayManager
                     foreach (var (candidateName, candidateDto) in friendlyNameLookup)
                     {
                         if (string.Equals(candidateName, friendlyName, StringComparison.OrdinalIgnoreCase)
-                            && !matchedDtos.Contains(candidateDto))
+                            && IsFree(candidateDto))
                         {
                             matchedProfileDto = candidateDto;
                             matchedTier = "friendly-name";
