@@ -134,8 +134,7 @@ public class DisplayService : IDisplayService
     private static DisplaySwitchResult BusyResult() => new()
     {
         Success = false,
-        ErrorMessage = "A previous display operation is still running inside the NVIDIA driver. " +
-                       "Please wait a minute and try again. If this keeps happening, reboot before switching again.",
+        ErrorMessage = DisplayCallGate.BusyMessage,
         RequiresManualIntervention = true
     };
 
@@ -239,7 +238,7 @@ public class DisplayService : IDisplayService
                     // displays appear, so on timeout it logs a warning and still attempts Mosaic.
                     while (waitTotal.ElapsedMilliseconds < 15000)
                     {
-                        System.Threading.Thread.Sleep(1000);
+                        Thread.Sleep(1000);
                         currentCount = _windowsManager.GetConnectedDisplayNames().Count;
                         if (currentCount >= totalNeeded)
                         {
@@ -357,7 +356,7 @@ public class DisplayService : IDisplayService
 
         // The NVIDIA Mosaic call drained while we waited for its tasks, so try to take the gate back for the rest of the
         // apply. If the gate is STILL held, stop here rather than issuing another concurrent call — that is what crashed.
-        if (!DisplayCallGate.EnsureHeld(TimeSpan.FromSeconds(30), "Display ApplyState"))
+        if (!DisplayCallGate.EnsureHeld(DisplayCallGate.DefaultAcquireTimeout, "Display ApplyState"))
         {
             return BusyResult();
         }
@@ -441,13 +440,13 @@ public class DisplayService : IDisplayService
                 // Monitors may be force-enabled or disabled only for an Extended target; for Surround the
                 // NVIDIA grid owns which monitors are on.
                 // Surround path: SetDisplayConfig can fail with ERROR_GENERAL_APP_EXIT_FAILURE after Mosaic changes.
-                // Treat it as non-fatal — NVIDIA already set correct resolutions/positions via dvcCfg.
+                // Treat it as non-fatal — NVIDIA already set correct resolutions/positions through the Mosaic display grid.
                 var windowsResult = _windowsManager.ApplyState(windowsState, allowTopologyReset: !snapshot.IsMosaicEnabled);
                 if (!windowsResult.Success)
                 {
                     if (snapshot.IsMosaicEnabled)
                     {
-                        // Expected failure — Mosaic configuration already applied correct state via dvcCfg
+                        // Expected failure — Mosaic configuration already applied correct state through the Mosaic display grid
                         _logger.Debug("Windows position apply skipped — Mosaic managing layout");
                     }
                     else
@@ -502,7 +501,7 @@ public class DisplayService : IDisplayService
             // Delayed third refresh — some monitors (especially ASUS) need extra time
             // after topology flexibility to report their black pixel vs connection issue.
             // Skip context capture to avoid deadlock with UI thread Dispatcher.
-            using (System.Threading.ExecutionContext.SuppressFlow())
+            using (ExecutionContext.SuppressFlow())
             {
                 // Copied to locals so the lambda captures only what it uses.
                 var wm = _windowsManager;

@@ -20,7 +20,7 @@ public class GameDetectionService : IGameDetectionService
     private const int PollIntervalMs = 3000;
 
     // Minimum process name length to use prefix matching (avoids false positives from very short names)
-    private const int MinFuzzyTriggerLength = 3;
+    private const int MinPrefixTriggerLength = 3;
 
     public event Action<Profile>? GameDetected;
 
@@ -206,7 +206,7 @@ public class GameDetectionService : IGameDetectionService
             // Prefix match — handles game exe renames
             // e.g. "AssettoCorsaEvo" matches "AssettoCorsaEvoDedicated"
             // Only for triggers with a reasonable name length to avoid false positives
-            if (trigger.ProcessName.Length >= MinFuzzyTriggerLength)
+            if (trigger.ProcessName.Length >= MinPrefixTriggerLength)
             {
                 // Requires a strictly longer name, so an exact match is only ever handled by the
                 // fast path. Example: "ACE" matches "ACEServer" but not "ACE". Set order decides

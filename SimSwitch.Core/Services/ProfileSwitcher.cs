@@ -1,9 +1,7 @@
 using System.Diagnostics;
-using System.Text.RegularExpressions;
 using SimSwitch.Core.Configuration;
 using SimSwitch.Core.Models;
 using SimSwitch.Core.Services.Interfaces;
-using SimSwitch.Display;
 using Serilog;
 
 namespace SimSwitch.Core.Services;
@@ -28,9 +26,9 @@ public class ProfileSwitcher : IProfileSwitcher, IDisposable
     /// <summary>
     /// Optional callback invoked per app that has WindowPosition configured and just launched successfully.
     /// Runs on the profile-switch thread-pool thread (not the UI thread). Wire via
-    /// <see cref="WindowPositionCallback"/> to invoke SwitchCoordinator.PositionLaunchedAppOnUIThread.
+    /// <see cref="WindowPositionCallback"/> to invoke WindowLayoutHelper.RestoreWindowPositionAsync.
     /// </summary>
-    public Func<AppLaunchConfig, System.Diagnostics.Process?, Task<bool>>? WindowPositionCallback { get; set; }
+    public Func<AppLaunchConfig, Process?, Task<bool>>? WindowPositionCallback { get; set; }
 
     /// <summary>
     /// Optional callback for lightweight repositioning without expensive UIA investigation.
@@ -57,9 +55,7 @@ public class ProfileSwitcher : IProfileSwitcher, IDisposable
 
     /// <summary>
     /// Optional callback invoked BEFORE the active profile's display config is torn down.
-    /// Hooked by SwitchCoordinator to snapshot position-relevant windows that would otherwise
-    /// be lost when Windows migrates windows during the forced restart — see the
-    /// stray-window snapshot/restore hooks in SwitchCoordinator for the rationale.
+    /// Hooked by the app to hide its overlay and widget while the display layout changes.
     /// </summary>
     public Action? BeforeDisplayChange { get; set; }
 
@@ -122,8 +118,7 @@ public class ProfileSwitcher : IProfileSwitcher, IDisposable
             if (activeProfile == null) return;
 
             // Only update the ACTIVE profile.
-            var profileToUpdate = activeProfile;
-            var rule = profileToUpdate.WindowResizeRules
+            var rule = activeProfile.WindowResizeRules
                 .FirstOrDefault(r =>
                     string.Equals(r.ProcessName, resolvedRule.ProcessName, StringComparison.OrdinalIgnoreCase) &&
                     string.Equals(r.DisplayName, resolvedRule.DisplayName, StringComparison.Ordinal));
@@ -132,7 +127,7 @@ public class ProfileSwitcher : IProfileSwitcher, IDisposable
             {
                 rule.ResolvedProcessName = resolvedRule.ResolvedProcessName;
                 rule.ExecutablePath = resolvedRule.ExecutablePath;
-                _profileService.SaveProfile(profileToUpdate);
+                _profileService.SaveProfile(activeProfile);
                 _logger.Information("Persisted auto-learned process name {Resolved} for {Display}",
                     resolvedRule.ResolvedProcessName, resolvedRule.DisplayName);
             }
@@ -310,9 +305,9 @@ public class ProfileSwitcher : IProfileSwitcher, IDisposable
                     {
                         AfterDisplayChange?.Invoke();
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        _logger.Warning(ex2, "AfterDisplayChange callback failed");
+                        _logger.Warning(ex, "AfterDisplayChange callback failed");
                     }
                 }
             }
@@ -362,9 +357,9 @@ public class ProfileSwitcher : IProfileSwitcher, IDisposable
                 }
 
                 // Invalid VID/PIDs are logged and dropped rather than thrown. Valid ones are
-                // upper-cased and de-duplicated, so "abcd:1234" and "ABCD:1234" give one
+                // upper-cased and de-duplicated, so "vid_abcd&pid_1234" and "VID_ABCD&PID_1234" give one
                 // operation. The dictionary and set keys depend on that normal form.
-                List<string> SafeFilter(IEnumerable<UsbDeviceConfig> devices, string source)
+                List<string> NormalizeVidPids(IEnumerable<UsbDeviceConfig> devices, string source)
                     => devices
                         .Where(d =>
                         {
@@ -377,33 +372,33 @@ public class ProfileSwitcher : IProfileSwitcher, IDisposable
                         .Distinct()
                         .ToList();
 
-                var targetDisableVidPids = SafeFilter(profile.DevicesToDisable, $"profile '{profile.Name}' disable list");
+                var targetDisableVidPids = NormalizeVidPids(profile.DevicesToDisable, $"profile '{profile.Name}' disable list");
 
                 var targetDisableSet = new HashSet<string>(targetDisableVidPids, StringComparer.OrdinalIgnoreCase);
-                // Diff basis: our persistent tracker plus every profile's DisableList plus the
+                // Diff basis: our persistent tracker plus every profile's DevicesToDisable plus the
                 // target's enable list.
-                var disableStateUnion = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                disableStateUnion.UnionWith(_disabledUsbTracker.Snapshot());
+                var vidPidsToEnable = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                vidPidsToEnable.UnionWith(_disabledUsbTracker.Snapshot());
                 foreach (var p in allProfiles)
-                    disableStateUnion.UnionWith(SafeFilter(p.DevicesToDisable, $"profile '{p.Name}' disable list"));
-                disableStateUnion.UnionWith(SafeFilter(profile.DevicesToEnable, $"profile '{profile.Name}' enable list"));
+                    vidPidsToEnable.UnionWith(NormalizeVidPids(p.DevicesToDisable, $"profile '{p.Name}' disable list"));
+                vidPidsToEnable.UnionWith(NormalizeVidPids(profile.DevicesToEnable, $"profile '{profile.Name}' enable list"));
                 // Any VID/PID in the target's disable list is removed from the enable set here, so
                 // a device is never enabled and disabled by the same switch. Both sets hold
                 // upper-cased VID/PIDs, and the tracker's entries are compared case-insensitively.
-                disableStateUnion.ExceptWith(targetDisableSet);  // target's disable wins
+                vidPidsToEnable.ExceptWith(targetDisableSet);  // target's disable wins
 
                 // When both sets are empty, the whole USB block is skipped and no step is reported
                 // for it.
-                if (disableStateUnion.Count > 0 || targetDisableVidPids.Count > 0)
+                if (vidPidsToEnable.Count > 0 || targetDisableVidPids.Count > 0)
                 {
                     var usbTasks = new List<Task<SwitchStepResult>>();
 
                     // Enable device — only instances that are not already enabled.
-                    foreach (var capturedVidPid in disableStateUnion)
+                    foreach (var vidPid in vidPidsToEnable)
                     {
                         // Only instances that report disabled are enabled. A VID/PID with two
                         // instances, one enabled and one disabled, produces one enable call.
-                        var instanceIds = _usbDeviceService.FindInstanceIdsByVidPid(capturedVidPid)
+                        var instanceIds = _usbDeviceService.FindInstanceIdsByVidPid(vidPid)
                             .Where(id => !_usbDeviceService.IsDeviceEnabled(id))
                             .ToList();
 
@@ -414,12 +409,12 @@ public class ProfileSwitcher : IProfileSwitcher, IDisposable
                             // (device not currently connected), leave the tracker entry alone —
                             // the device is unplugged and may be re-enabled by a later cycle
                             // once it's plugged back in.
-                            if (_usbDeviceService.FindInstanceIdsByVidPid(capturedVidPid).Count > 0)
-                                _disabledUsbTracker.Remove(capturedVidPid);
+                            if (_usbDeviceService.FindInstanceIdsByVidPid(vidPid).Count > 0)
+                                _disabledUsbTracker.Remove(vidPid);
                             continue;
                         }
 
-                        var stepName = $"Enable USB: {friendlyNameByVidPid.GetValueOrDefault(capturedVidPid, capturedVidPid)}";
+                        var stepName = $"Enable USB: {friendlyNameByVidPid.GetValueOrDefault(vidPid, vidPid)}";
 
                         // Every enable and disable runs on its own thread-pool task and all are
                         // awaited together. A slow device therefore costs its own timeout once
@@ -441,24 +436,24 @@ public class ProfileSwitcher : IProfileSwitcher, IDisposable
                             // first and then crashed, the device would stay disabled until the
                             // user manually re-enables it.
                             if (step.Success)
-                                _disabledUsbTracker.Remove(capturedVidPid);
+                                _disabledUsbTracker.Remove(vidPid);
                             return step;
                         }, cancellationToken));
                     }
 
                     // Disable every device in this profile's disable list. New disables go
                     // through the tracker too; subsequent switches will re-enable them.
-                    foreach (var capturedVidPid in targetDisableVidPids)
+                    foreach (var vidPid in targetDisableVidPids)
                     {
-                        var friendlyName = friendlyNameByVidPid.GetValueOrDefault(capturedVidPid, capturedVidPid);
+                        var friendlyName = friendlyNameByVidPid.GetValueOrDefault(vidPid, vidPid);
                         var stepName = $"Disable USB: {friendlyName}";
 
                         usbTasks.Add(Task.Run(() =>
                         {
-                            var instanceIds = _usbDeviceService.FindInstanceIdsByVidPid(capturedVidPid);
+                            var instanceIds = _usbDeviceService.FindInstanceIdsByVidPid(vidPid);
                             if (instanceIds.Count == 0)
                             {
-                                _logger.Warning("USB device {Name} ({VidPid}) not found — may be unplugged", friendlyName, capturedVidPid);
+                                _logger.Warning("USB device {Name} ({VidPid}) not found — may be unplugged", friendlyName, vidPid);
                                 // A device in the disable list that is not connected counts as
                                 // success, so an unplugged device never fails the switch or adds
                                 // to the tracker.
@@ -471,7 +466,7 @@ public class ProfileSwitcher : IProfileSwitcher, IDisposable
                             // with SimSwitch not knowing to re-enable it. Over-recording is the
                             // safe direction: if the disable never happened, the tracker entry
                             // just causes one harmless redundant enable attempt later.
-                            _disabledUsbTracker.Add(capturedVidPid);
+                            _disabledUsbTracker.Add(vidPid);
 
                             string? failureReason = null;
                             bool allSucceeded = true;
@@ -500,7 +495,7 @@ public class ProfileSwitcher : IProfileSwitcher, IDisposable
                     if (usbTasks.Count > 0)
                     {
                         _logger.Information("Running {Count} USB operations in parallel", usbTasks.Count);
-                        var usbStopwatch = System.Diagnostics.Stopwatch.StartNew();
+                        var usbStopwatch = Stopwatch.StartNew();
                         var usbStepResults = await Task.WhenAll(usbTasks);
                         usbStopwatch.Stop();
                         foreach (var usbResult in usbStepResults)
@@ -514,15 +509,15 @@ public class ProfileSwitcher : IProfileSwitcher, IDisposable
                 }
             }
 
-            // 7. Launch applications — delayed after display changes to prevent crashes (e.g. ChartWatch)
+            // 6. Launch applications — delayed after display changes to prevent crashes (e.g. ChartWatch)
             foreach (var app in profile.AppsToLaunch)
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
                 // Running state is checked by file name without extension. Two apps whose
                 // executables share a name in different folders count as the same process.
-                var fullExeName = System.IO.Path.GetFileNameWithoutExtension(app.ExecutablePath);
-                var alreadyRunning = _processService.IsProcessRunning(fullExeName);
+                var exeName = Path.GetFileNameWithoutExtension(app.ExecutablePath);
+                var alreadyRunning = _processService.IsProcessRunning(exeName);
                 Process? launchedProcess = null;
 
                 try
@@ -578,7 +573,7 @@ public class ProfileSwitcher : IProfileSwitcher, IDisposable
                 }
             }
 
-            // 7.5. Restore stray windows — regardless of position config, sweep up any app windows that
+            // 7. Restore stray windows — regardless of position config, sweep up any app windows that
             // Windows migrated during the display restart but that weren't picked up as a positioned
             // app. This is the fallback path.
             // Run after app launch but BEFORE the watcher starts.
@@ -665,14 +660,11 @@ public class ProfileSwitcher : IProfileSwitcher, IDisposable
                         continue;
                     }
 
-                    // Each rule and its skip flag are copied so that every parallel resize task
-                    // keeps its own values.
-                    var capturedRule = rule;
                     // Skip the debounce for rules already running at switch start.
                     var skipDelay = rulesRunningAtStart.Contains(rule);
                     resizeTasks.Add(ExecuteStepAsync(
                         $"Resize {rule.DisplayName} ({rule.Width}x{rule.Height})",
-                        () => _windowResizeService.ApplyWindowResizeAsync(capturedRule, cancellationToken, skipDelay),
+                        () => _windowResizeService.ApplyWindowResizeAsync(rule, cancellationToken, skipDelay),
                         cancellationToken));
                 }
 
@@ -776,7 +768,7 @@ public class ProfileSwitcher : IProfileSwitcher, IDisposable
     /// </summary>
     private static SwitchStepResult ExecuteStep(string name, Func<bool> action, CancellationToken ct)
     {
-        var sw = System.Diagnostics.Stopwatch.StartNew();
+        var sw = Stopwatch.StartNew();
         try
         {
             bool success = action();
@@ -801,7 +793,7 @@ public class ProfileSwitcher : IProfileSwitcher, IDisposable
     /// </summary>
     private static SwitchStepResult ExecuteUsbStep(string name, Func<(bool success, string? reason)> action, CancellationToken ct)
     {
-        var sw = System.Diagnostics.Stopwatch.StartNew();
+        var sw = Stopwatch.StartNew();
         try
         {
             var (success, reason) = action();
@@ -855,7 +847,7 @@ public class ProfileSwitcher : IProfileSwitcher, IDisposable
 
     private static async Task<SwitchStepResult> ExecuteStepAsync(string name, Func<Task<bool>> action, CancellationToken ct)
     {
-        var sw = System.Diagnostics.Stopwatch.StartNew();
+        var sw = Stopwatch.StartNew();
         try
         {
             bool success = await action();

@@ -258,8 +258,7 @@ public class UsbDeviceService : IUsbDeviceService
             if (result != CR_SUCCESS)
             {
                 _logger.Error("CM_Disable_DevNode failed for {InstanceId}: CR={Code}", instanceId, result);
-                var errorMsg = GetDeviceErrorMessage("disable", result);
-                return (false, errorMsg);
+                return (false, GetDeviceErrorMessage("disable", result));
             }
 
             _logger.Information("Disabled USB device: {InstanceId}", instanceId);
@@ -305,8 +304,7 @@ public class UsbDeviceService : IUsbDeviceService
             if (result != CR_SUCCESS)
             {
                 _logger.Error("CM_Enable_DevNode failed for {InstanceId}: CR={Code}", instanceId, result);
-                var errorMsg = GetDeviceErrorMessage("enable", result);
-                return (false, errorMsg);
+                return (false, GetDeviceErrorMessage("enable", result));
             }
 
             _logger.Information("Enabled USB device: {InstanceId}", instanceId);
@@ -328,7 +326,7 @@ public class UsbDeviceService : IUsbDeviceService
         {
             40 => $"Driver doesn't support {operation}",
             23 => $"Device rejected {operation} — driver limitation",
-            5 => $"Device is busy or in use",
+            5 => "Device is busy or in use",
             21 => "Device not ready",
             _ => $"Device/driver error during {operation} (CR={crCode})"
         };
@@ -532,7 +530,7 @@ public class UsbDeviceService : IUsbDeviceService
 
         var buffer = new byte[requiredSize];
         if (SetupDiGetDevicePropertyW(deviceInfoSet, ref devInfoData, ref propertyKey,
-            out _, buffer, (uint)requiredSize, out _, 0))
+            out _, buffer, requiredSize, out _, 0))
         {
             var str = Encoding.Unicode.GetString(buffer).TrimEnd('\0');
             return string.IsNullOrWhiteSpace(str) ? null : str;
