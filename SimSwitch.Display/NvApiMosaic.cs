@@ -37,10 +37,10 @@ public class GridTopologySerializable
         {
             error = "grid has no display list";
         }
-        else if (Displays.Length is < 1 or > 64)
+        else if (Displays.Length is < 1 or > NvMosaicGridTopoV2.MaxDisplays)
         {
             // 64 is the same cap FromNative applies to DisplayCount.
-            error = $"grid has {Displays.Length} displays (must be 1-{64})";
+            error = $"grid has {Displays.Length} displays (must be 1-{NvMosaicGridTopoV2.MaxDisplays})";
         }
         else if (Rows < 1 || Columns < 1 || Rows * Columns != Displays.Length)
         {
@@ -129,7 +129,7 @@ public class GridTopologySerializable
 
         // Clamped to 64 so a larger driver count cannot index past the displays array or produce
         // an oversized list.
-        var count = (int)Math.Min(grid.DisplayCount, 64u);
+        var count = (int)Math.Min(grid.DisplayCount, (uint)NvMosaicGridTopoV2.MaxDisplays);
         serializable.Displays = new GridTopologyDisplaySerializable[count];
         for (var i = 0; i < count; i++)
         {

@@ -22,8 +22,8 @@ public class NvidiaDisplayManager
     private static DisplayCallGate.Lease EnterGate(string operation)
     {
         // A null lease means the wait timed out while another operation still held the gate.
-        var lease = DisplayCallGate.TryEnter(DisplayCallGate.DefaultAcquireTimeout, operation);
-        return lease ?? throw new DisplayGateBusyException(operation);
+        return DisplayCallGate.TryEnter(DisplayCallGate.DefaultAcquireTimeout, operation)
+            ?? throw new DisplayGateBusyException(operation);
     }
 
     /// <summary>
@@ -151,8 +151,8 @@ public class NvidiaDisplayManager
         if (!Initialize())
             return null;
 
-        using var _ = DisplayCallGate.TryEnter(DisplayCallGate.DefaultAcquireTimeout, "NvAPI Mosaic state query");
-        if (_ == null)
+        using var lease = DisplayCallGate.TryEnter(DisplayCallGate.DefaultAcquireTimeout, "NvAPI Mosaic state query");
+        if (lease == null)
             return null;
 
         try
@@ -240,9 +240,7 @@ public class NvidiaDisplayManager
             // Map each connected display to the GPU that owns it, and read its
             // EDID serial (best effort — many displays expose no serial).
             var gpus = NvApiNative.EnumPhysicalGPUs();
-            // The connected-display list is unused here; only the display-to-GPU map is needed for
-            // the EDID reads.
-            var (connected, displayGpu) = EnumerateConnectedDisplays(gpus);
+            var (_, displayGpu) = EnumerateConnectedDisplays(gpus);
 
             var serializableTopologies = new GridTopologySerializable[grids.Length];
             for (int i = 0; i < grids.Length; i++)
@@ -299,13 +297,13 @@ public class NvidiaDisplayManager
     {
         // The lease is held across initialize, enable or disable and verification, so no other
         // display operation runs between them.
-        using var _ = DisplayCallGate.TryEnter(DisplayCallGate.DefaultAcquireTimeout, "NvAPI ApplyMosaicState");
-        if (_ == null)
+        using var lease = DisplayCallGate.TryEnter(DisplayCallGate.DefaultAcquireTimeout, "NvAPI ApplyMosaicState");
+        if (lease == null)
         {
             return new DisplayOperationResult
             {
                 Success = false,
-                ErrorMessage = "A previous display operation is still running inside the NVIDIA driver. Please wait a minute and try again. If this keeps happening, reboot before switching again.",
+                ErrorMessage = DisplayCallGate.BusyMessage,
                 RequiresManualIntervention = true
             };
         }
@@ -390,7 +388,7 @@ public class NvidiaDisplayManager
             }
         }
 
-        // 0.11.3: ALWAYS skip SetGridTopologies fast path — empirical evidence shows it ALWAYS
+        // ALWAYS skip SetGridTopologies fast path — empirical evidence shows it ALWAYS
         // fails with Device Parameter Mismatch after SetDisplayGrids has disabled Surround,
         // because Windows mode-set state changes invalidate the saved DisplayId assumptions.
         // Going straight to SetGridTopologies saves ~1s and avoids one failed driver call.
@@ -728,8 +726,8 @@ public class NvidiaDisplayManager
             // Accept ALL connected displays for remapping, not just Active ones.
             // After SetDisplayGrids disable, displays enter "connected but inactive" state
             // which an IsActive filter would reject.
-            var activeDisplays = connectedDisplays.Where(d => d.IsConnected).ToArray();
-            if (activeDisplays.Length == 0)
+            var candidateDisplays = connectedDisplays.Where(d => d.IsConnected).ToArray();
+            if (candidateDisplays.Length == 0)
             {
                 _logger.Warning("No connected displays found");
                 return null;
@@ -744,7 +742,7 @@ public class NvidiaDisplayManager
             }
 
             int requiredCount = surroundGrid.Displays.Length;
-            var activeDisplayIds = activeDisplays.Select(d => d.DisplayId).ToHashSet();
+            var candidateDisplayIds = candidateDisplays.Select(d => d.DisplayId).ToHashSet();
 
             // Build the display ID mapping ONLY from currently-connected displays —
             // the request must not include IDs that aren't currently connected.
@@ -757,7 +755,7 @@ public class NvidiaDisplayManager
             // Read EDID serials of the currently connected displays
             var serialToCurrentId = new Dictionary<string, uint>(StringComparer.OrdinalIgnoreCase);
             var duplicateCurrentSerials = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var display in activeDisplays)
+            foreach (var display in candidateDisplays)
             {
                 var currentSerial = TryReadEdidSerial(gpus, displayGpu, display.DisplayId);
                 if (currentSerial != null)
@@ -810,7 +808,7 @@ public class NvidiaDisplayManager
                     _logger.Information("  1x1 grid 0x{OldId:X8} -> 0x{NewId:X8} (EDID serial '{Serial}')",
                         disp.DisplayId, currentIdByEdid, disp.EdidSerial);
                 }
-                else if (activeDisplayIds.Contains(disp.DisplayId) && !usedIds.Contains(disp.DisplayId))
+                else if (candidateDisplayIds.Contains(disp.DisplayId) && !usedIds.Contains(disp.DisplayId))
                 {
                     gridIdMap[grid] = disp.DisplayId;
                     usedIds.Add(disp.DisplayId);
@@ -831,10 +829,10 @@ public class NvidiaDisplayManager
                 // Example: 5 connected, 2 already claimed by 1x1 matches, 3 needed for Surround
                 // gives 5 - 2 - 3 = 0, so no idle display is left and the grid is omitted even
                 // when a candidate ID exists.
-                int idleCount = activeDisplays.Length - usedIds.Count - requiredCount;
+                int idleCount = candidateDisplays.Length - usedIds.Count - requiredCount;
                 // A candidate must be unclaimed, must not be a saved Surround ID, and must not be
                 // a current display whose EDID serial belongs to a saved Surround monitor.
-                uint? fallbackId = activeDisplays
+                uint? fallbackId = candidateDisplays
                     .Select(d => d.DisplayId)
                     .Where(id => !usedIds.Contains(id) &&
                                  !savedSurroundIds.Contains(id) &&
@@ -862,7 +860,7 @@ public class NvidiaDisplayManager
 
             // Fewer free displays than Surround slots returns null, and the caller then reports
             // failure for both attempts.
-            var availableDisplays = activeDisplays.Where(d => !usedIds.Contains(d.DisplayId)).ToArray();
+            var availableDisplays = candidateDisplays.Where(d => !usedIds.Contains(d.DisplayId)).ToArray();
 
             if (availableDisplays.Length < requiredCount)
             {

@@ -33,9 +33,9 @@ public class NvidiaFallbackHandler
   private readonly ILogger _logger = Log.ForContext<NvidiaFallbackHandler>();
   private readonly NvidiaDisplayManager _nvidiaManager;
 
-  // SetDisplayConfig flags: SDC_APPLY | SDC_TOPOLOGY_EXTEND and SDC_APPLY | SDC_USE_DATABASE_CURRENT.
-  private const uint SdcApplyTopologyExtend = 0x84;
-  private const uint SdcApplyUseDatabaseCurrent = 0x8F;
+  // SetDisplayConfig flags.
+  private const uint SdcApplyTopologyExtend = NativeDisplayConfig.SDC_APPLY | NativeDisplayConfig.SDC_TOPOLOGY_EXTEND;
+  private const uint SdcApplyUseDatabaseCurrent = NativeDisplayConfig.SDC_APPLY | NativeDisplayConfig.SDC_USE_DATABASE_CURRENT;
 
   // Give abandoned primary calls a longer chance to finish before any fallback
   // issues calls into the driver.
@@ -102,13 +102,13 @@ public class NvidiaFallbackHandler
 
   /// <summary>
   /// Disable fallback with 3 escalation levels:
-  ///   Level 3: Check Mosaic state after abandoned NvAPI tasks finished, then retry SetDisplayGrids
-  ///   Level 4: Reinitialize NvAPI and try one final disable
-  ///   Level 5: Return manual intervention required
+  ///   Level 1: Check Mosaic state after abandoned NvAPI tasks finished, then retry SetDisplayGrids
+  ///   Level 2: Reinitialize NvAPI and try one final disable
+  ///   Level 3: Return manual intervention required
   /// </summary>
   private DisplayOperationResult TryDisableFallback()
   {
-    // Level 3: Abandoned NvAPI tasks have finished, check state
+    // Level 1: Abandoned NvAPI tasks have finished, check state
     try
     {
       _logger.Information("Abandoned NvAPI tasks completed. Checking Mosaic state...");
@@ -149,7 +149,7 @@ public class NvidiaFallbackHandler
       _logger.Warning(ex, "Post-wait NvAPI check/retry failed");
     }
 
-    // Level 4: Reinitialize NvAPI and try one final disable
+    // Level 2: Reinitialize NvAPI and try one final disable
     try
     {
       _logger.Information("Reinitializing NvAPI and trying one final disable with individual grids...");
@@ -176,7 +176,7 @@ public class NvidiaFallbackHandler
       _logger.Warning(ex, "Final disable after reinit also failed");
     }
 
-    // Level 5: All automated recovery failed
+    // Level 3: All automated recovery failed
     return ManualInterventionResult(enableSurround: false);
   }
 
@@ -224,15 +224,15 @@ public class NvidiaFallbackHandler
       else
       {
         _logger.Warning("Topology reset failed with error {Error}. Trying SDC_USE_DATABASE_CURRENT...", resetResult);
-        var resetResult2 = NativeDisplayConfig.SetDisplayConfig(0, null, 0, null, SdcApplyUseDatabaseCurrent);
-        if (resetResult2 == 0)
+        var databaseResetResult = NativeDisplayConfig.SetDisplayConfig(0, null, 0, null, SdcApplyUseDatabaseCurrent);
+        if (databaseResetResult == 0)
         {
           _logger.Information("SDC_USE_DATABASE_CURRENT succeeded. Waiting 8s for driver to stabilize...");
           Thread.Sleep(8000);
         }
         else
         {
-          _logger.Warning("SDC_USE_DATABASE_CURRENT also failed with error {Error}", resetResult2);
+          _logger.Warning("SDC_USE_DATABASE_CURRENT also failed with error {Error}", databaseResetResult);
           // Both resets failed, so the wait is shorter than the 8 s used after a reset that
           // succeeded; the retries below still run.
           Thread.Sleep(5000);
@@ -251,7 +251,6 @@ public class NvidiaFallbackHandler
     Thread.Sleep(2000);
 
     // Strategy 1: Mosaic-specific API — enable Mosaic on current topology with screen-off support.
-    // Step D: NvAPI available — try these native enable paths before direct grid writes.
     try
     {
       _logger.Information("Enable fallback retry 1: Attempting EnableCurrentTopology(true)...");
@@ -388,8 +387,7 @@ public class NvidiaFallbackHandler
     return new DisplayOperationResult
     {
       Success = false,
-      ErrorMessage = $"Could not {action} NVIDIA Surround: A previous display operation is still running inside the NVIDIA driver. " +
-                     "Please wait a minute and try again. If this keeps happening, reboot before switching again.",
+      ErrorMessage = $"Could not {action} NVIDIA Surround: {DisplayCallGate.BusyMessage}",
       RequiresManualIntervention = true
     };
   }

@@ -146,7 +146,7 @@ public class WindowsDisplayManager
             return new DisplayOperationResult
             {
                 Success = false,
-                ErrorMessage = "A previous display operation is still running inside the NVIDIA driver. Please wait a minute and try again. If this keeps happening, reboot before switching again.",
+                ErrorMessage = DisplayCallGate.BusyMessage,
                 RequiresManualIntervention = true,
             };
         }
@@ -436,25 +436,25 @@ public class WindowsDisplayManager
         _logger.Information("Phase 1: Calling SetDisplayConfig with SDC_TOPOLOGY_EXTEND to enable all monitors");
         // Null arrays with SDC_TOPOLOGY_EXTEND ask Windows to extend the desktop across all
         // connected monitors itself.
-        int r1 = NativeDisplayConfig.SetDisplayConfig(0, null, 0, null,
+        int extendResult = NativeDisplayConfig.SetDisplayConfig(0, null, 0, null,
             NativeDisplayConfig.SDC_APPLY | NativeDisplayConfig.SDC_TOPOLOGY_EXTEND);
-        if (r1 == 0)
+        if (extendResult == 0)
         {
             _logger.Information("SDC_TOPOLOGY_EXTEND succeeded - all connected monitors should be active");
         }
         else
         {
-            _logger.Warning("SDC_TOPOLOGY_EXTEND failed with error {Error}, trying SDC_USE_DATABASE_CURRENT", r1);
+            _logger.Warning("SDC_TOPOLOGY_EXTEND failed with error {Error}, trying SDC_USE_DATABASE_CURRENT", extendResult);
             // Fallback: try re-applying from database
-            int r2 = NativeDisplayConfig.SetDisplayConfig(0, null, 0, null,
+            int databaseResult = NativeDisplayConfig.SetDisplayConfig(0, null, 0, null,
                 NativeDisplayConfig.SDC_APPLY | NativeDisplayConfig.SDC_USE_DATABASE_CURRENT);
-            if (r2 == 0)
+            if (databaseResult == 0)
             {
                 _logger.Information("SDC_USE_DATABASE_CURRENT succeeded");
             }
             else
             {
-                _logger.Warning("SDC_USE_DATABASE_CURRENT also failed with error {Error}", r2);
+                _logger.Warning("SDC_USE_DATABASE_CURRENT also failed with error {Error}", databaseResult);
             }
         }
 
@@ -823,7 +823,7 @@ public class WindowsDisplayManager
                     string displayName = string.Empty;
                     try { displayName = displayTarget.FriendlyName; } catch { }
 
-                    // Widened match: either the exact device path OR the hardware identity prefix
+                    // Match: either the exact device path OR the hardware identity prefix
                     // matches a saved profile entry.
                     if (savedTargetFullPaths.Contains(displayPath))
                     {
