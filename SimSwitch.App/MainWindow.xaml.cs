@@ -624,12 +624,9 @@ public partial class MainWindow : Window
         foreach (var profile in profiles)
         {
             var item = new MenuItem { Header = profile.Name };
-            // Each click handler captures its own profile in a local, so every menu item switches
-            // to the profile it shows.
-            var profileRef = profile;
             item.Click += async (_, _) =>
             {
-                await dashboardVm.RequestSwitchAsync(profileRef);
+                await dashboardVm.RequestSwitchAsync(profile);
                 App.Services.GetRequiredService<WidgetViewModel>().RefreshProfiles();
             };
             TrayContextMenu.Items.Insert(insertAt++, item);

@@ -61,9 +61,7 @@ public static class InstalledAppScanner
                 // The blocked names are compared without the extension and ignoring case, so
                 // "Explorer.EXE" matches "explorer". A name with a space, such as "nvidia share",
                 // only matches a file whose name contains that space.
-                if (blockedExeNames.Contains(fileName))
-                    return false;
-                return true;
+                return !blockedExeNames.Contains(fileName);
             })
             .OrderBy(a => a.DisplayName, StringComparer.OrdinalIgnoreCase)
             .ToList();
@@ -82,8 +80,7 @@ public static class InstalledAppScanner
             Environment.GetFolderPath(Environment.SpecialFolder.StartMenu),
         };
 
-        // We use IWshRuntimeLibrary-free approach: read .lnk via COM shell link interface
-        // Simpler: use WScript.Shell COM to resolve shortcut targets
+        // Shortcut targets are resolved through the late-bound WScript.Shell COM object.
         dynamic? shell = null;
         try
         {
@@ -168,7 +165,7 @@ public static class InstalledAppScanner
 
         // Each entry pairs a key path with its hive. The HKCU entry reuses the same path as the
         // first HKLM entry.
-        foreach (var (hivePath, hive) in new[]
+        foreach (var (keyPath, hive) in new[]
         {
             (uninstallPaths[0], RegistryHive.LocalMachine),
             (uninstallPaths[1], RegistryHive.LocalMachine),
@@ -181,7 +178,7 @@ public static class InstalledAppScanner
                 // from a 32-bit process. The WOW6432Node path is then read directly for 32-bit
                 // installs.
                 using var baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64);
-                using var uninstallKey = baseKey.OpenSubKey(hivePath);
+                using var uninstallKey = baseKey.OpenSubKey(keyPath);
                 if (uninstallKey == null) continue;
 
                 foreach (var subName in uninstallKey.GetSubKeyNames())
@@ -330,7 +327,7 @@ public static class InstalledAppScanner
                 if (proc == null) return;
                 // Standard output is read asynchronously before waiting. Otherwise a full pipe
                 // buffer could block PowerShell and the wait would hit the timeout.
-                var outputTask = proc!.StandardOutput.ReadToEndAsync();
+                var outputTask = proc.StandardOutput.ReadToEndAsync();
                 // Gives PowerShell 10 seconds, then kills the process tree and adds no Store apps.
                 // The kill is wrapped because the process may already have exited.
                 if (!proc.WaitForExit(10000)) { try { proc.Kill(true); } catch { } return; }
@@ -533,7 +530,7 @@ public static class InstalledAppScanner
                 .First();
         }
 
-        // 4) Fallback: Check "bin" or "Binaries" or "x64" subfolders (common in modern Unreal/Unity games)
+        // Fallback: Check "bin" or "Binaries" or "x64" subfolders (common in modern Unreal/Unity games)
         foreach (var subFolder in new[] { "bin", "Binaries", "Win64", "x64", "Bin64", "game", "Game" })
         {
             var subDir = Path.Combine(gameFolder, subFolder);

@@ -40,7 +40,7 @@ public partial class DashboardViewModel : ObservableObject
     [ObservableProperty] private bool _isUpdating;
     private readonly IWindowResizeService _windowResizeService;
     private readonly OnboardingService _onboardingService;
-    private string _updateDownloadUrl = "https://simswitch.example";
+    private string _updateDownloadUrl = AppLinks.ReleasesUrl;
 
     public DashboardViewModel(
         IProfileService profileService,
@@ -287,7 +287,7 @@ public partial class DashboardViewModel : ObservableObject
         // Arguments. Profile names are user-controlled (and importable as-is
         // from .json exports) — interpolating a name containing `"` would break
         // out of the quoted Arguments token.
-        if (!SimSwitch.Core.Helpers.ProfileNameValidator.IsValid(profile.Name, out var nameError))
+        if (!SimSwitch.Core.Helpers.ProfileNameValidator.IsValid(profile.Name, out _))
         {
             Log.Warning("Cannot create shortcut — profile name '{Name}' contains unsafe characters", profile.Name);
             ShowError("Create Shortcut Failed",
@@ -486,13 +486,13 @@ public partial class DashboardViewModel : ObservableObject
                     app.BrowserUrl = string.Empty;
             }
 
-            // Clear global hotkeys that fail to parse, and do not let an imported
-            // profile claim a hotkey already assigned to another profile.
-            profile.DevicesToDisable.RemoveAll(d => !IsValidVidPid(d.VidPid));
             // Device entries are kept only when VidPid matches the VID_xxxx&PID_xxxx pattern
             // checked by IsValidVidPid.
+            profile.DevicesToDisable.RemoveAll(d => !IsValidVidPid(d.VidPid));
             profile.DevicesToEnable.RemoveAll(d => !IsValidVidPid(d.VidPid));
 
+            // Clear global hotkeys that fail to parse, and do not let an imported
+            // profile claim a hotkey already assigned to another profile.
             // Hotkeys are compared by their parsed modifiers and virtual key, not by text, so two
             // spellings of the same combination count as a duplicate.
             if (!string.IsNullOrWhiteSpace(profile.GlobalHotkey))
@@ -637,7 +637,7 @@ public partial class DashboardViewModel : ObservableObject
         // handler only ever receives a vetted link.
         _updateDownloadUrl = IsTrustedDownloadUrl(updateService.DownloadUrl)
             ? updateService.DownloadUrl!
-            : "https://simswitch.example";
+            : AppLinks.ReleasesUrl;
         UpdateVersionText = $"SimSwitch v{updateService.LatestVersionString} is available";
         // While an install is running, the button keeps its progress text instead of being reset
         // by a repeated check.
@@ -671,7 +671,7 @@ public partial class DashboardViewModel : ObservableObject
         {
             // Nothing verified to install — hand off to a trusted site.
             if (!SimSwitch.App.Helpers.UrlLauncher.Open(
-                    IsTrustedDownloadUrl(_updateDownloadUrl) ? _updateDownloadUrl : "https://simswitch.example"))
+                    IsTrustedDownloadUrl(_updateDownloadUrl) ? _updateDownloadUrl : AppLinks.ReleasesUrl))
                 Log.Warning("Failed to open update download page");
             return;
         }
@@ -708,7 +708,7 @@ public partial class DashboardViewModel : ObservableObject
                 == System.Windows.MessageBoxResult.Yes)
             {
                 SimSwitch.App.Helpers.UrlLauncher.Open(
-                    IsTrustedDownloadUrl(_updateDownloadUrl) ? _updateDownloadUrl : "https://simswitch.example");
+                    IsTrustedDownloadUrl(_updateDownloadUrl) ? _updateDownloadUrl : AppLinks.ReleasesUrl);
             }
         }
     }

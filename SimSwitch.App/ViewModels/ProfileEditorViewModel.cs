@@ -35,7 +35,7 @@ public partial class ProfileEditorViewModel
     private bool _audioLoaded;
     private bool _powerLoaded;
     private bool _usbLoaded;
-    private readonly List<(Guid TargetProfileId, string ProcessName)> _pendingTriggerMoves = new();
+    private readonly List<(Guid SourceProfileId, string ProcessName)> _pendingTriggerMoves = new();
 
     public Action? ProfileSaved { get; set; }
     public Action? Cancelled { get; set; }
@@ -1152,7 +1152,7 @@ public partial class ProfileEditorViewModel
         // power, USB and timestamps come from the latest saved state. _fallbackProfile is used
         // only when the profile no longer exists.
         var currentProfile = _isNew ? null : _profileService.GetProfile(_profileId);
-        var base0 = currentProfile ?? _fallbackProfile;
+        var storedProfile = currentProfile ?? _fallbackProfile;
 
         var profile = new Profile
         {
@@ -1160,21 +1160,21 @@ public partial class ProfileEditorViewModel
             Name = trimmedName,
             Description = ProfileDescription,
             DisplayConfig = CapturedDisplay,
-            AudioDeviceId = _audioLoaded ? SelectedAudioDevice?.Id : base0?.AudioDeviceId,
-            AudioDeviceName = _audioLoaded ? SelectedAudioDevice?.FullName : base0?.AudioDeviceName,
-            PowerPlanGuid = _powerLoaded ? SelectedPowerPlan?.Guid : base0?.PowerPlanGuid,
-            PowerPlanName = _powerLoaded ? SelectedPowerPlan?.Name : base0?.PowerPlanName,
+            AudioDeviceId = _audioLoaded ? SelectedAudioDevice?.Id : storedProfile?.AudioDeviceId,
+            AudioDeviceName = _audioLoaded ? SelectedAudioDevice?.FullName : storedProfile?.AudioDeviceName,
+            PowerPlanGuid = _powerLoaded ? SelectedPowerPlan?.Guid : storedProfile?.PowerPlanGuid,
+            PowerPlanName = _powerLoaded ? SelectedPowerPlan?.Name : storedProfile?.PowerPlanName,
             AppsToLaunch = AppsToLaunch.ToList(),
             AppsToKill = AppsToKill.ToList(),
             DevicesToDisable = !IsUsbManagementEnabled || !_usbLoaded
-                ? base0?.DevicesToDisable.ToList() ?? new List<UsbDeviceConfig>()
+                ? storedProfile?.DevicesToDisable.ToList() ?? new List<UsbDeviceConfig>()
                 : AvailableUsbDevices.Where(u => !u.IsSelected).Select(u => new UsbDeviceConfig
                 {
                     VidPid = u.Device.VidPid,
                     FriendlyName = u.Device.FriendlyName
                 }).ToList(),
             DevicesToEnable = !IsUsbManagementEnabled || !_usbLoaded
-                ? base0?.DevicesToEnable.ToList() ?? new List<UsbDeviceConfig>()
+                ? storedProfile?.DevicesToEnable.ToList() ?? new List<UsbDeviceConfig>()
                 : AvailableUsbDevices.Where(u => u.IsSelected).Select(u => new UsbDeviceConfig
                 {
                     VidPid = u.Device.VidPid,
@@ -1246,7 +1246,7 @@ public partial class ProfileEditorViewModel
         // Moves are grouped by their source profile, so each one is loaded and saved once however
         // many triggers leave it. Each group has its own try, so one failure leaves the others in
         // place.
-        foreach (var group in _pendingTriggerMoves.GroupBy(m => m.TargetProfileId))
+        foreach (var group in _pendingTriggerMoves.GroupBy(m => m.SourceProfileId))
         {
             var names = group.Select(m => m.ProcessName)
                 .Where(n => saved.GameTriggers.Any(t =>
@@ -1257,12 +1257,12 @@ public partial class ProfileEditorViewModel
 
             try
             {
-                var target = _profileService.GetProfile(group.Key);
-                if (target == null) continue;
-                var removed = target.GameTriggers.RemoveAll(t =>
+                var sourceProfile = _profileService.GetProfile(group.Key);
+                if (sourceProfile == null) continue;
+                var removed = sourceProfile.GameTriggers.RemoveAll(t =>
                     names.Contains(t.ProcessName, StringComparer.OrdinalIgnoreCase));
                 if (removed > 0)
-                    _profileService.SaveProfile(target);
+                    _profileService.SaveProfile(sourceProfile);
             }
             catch (Exception ex)
             {
@@ -1518,7 +1518,7 @@ public partial class ProfileEditorViewModel
         });
 
         // These flags decide in Save whether the on-screen selection or the stored value wins.
-        // With audio = null, for example, AudioDeviceId comes from base0 even if
+        // With audio = null, for example, AudioDeviceId comes from storedProfile even if
         // SelectedAudioDevice is null.
         _audioLoaded = audio != null;
         _powerLoaded = plans != null;

@@ -15,10 +15,7 @@ using SimSwitch.Core.Models;
 using MaterialDesignThemes.Wpf;
 using Border = System.Windows.Controls.Border;
 using Button = System.Windows.Controls.Button;
-using Control = System.Windows.Controls.Control;
 using ItemsControl = System.Windows.Controls.ItemsControl;
-using Panel = System.Windows.Controls.Panel;
-using TextBlock = System.Windows.Controls.TextBlock;
 
 namespace SimSwitch.App.Views;
 
